@@ -23,6 +23,7 @@ namespace DalraRio
     using System.Windows.Media;
     using LicenseActivation;
     using Microsoft.Win32;
+    using UsbDevice = DalraRio.UsbPhone;
 
     public class Desktop
     {
@@ -1581,7 +1582,7 @@ namespace DalraRio
 
         private List<UsbDevice> ScanPhones()
         {
-            List<UsbDevice> phones = DeviceSetupNative.EnumerateDevices(prefs.Device);
+            List<UsbDevice> phones = UsbDevices.Scan(prefs.Device);
             // When no manual id is set and nothing matches, the last regular-mode id is tried so
             // the same phone can still be found.
             if (phones.Count == 0 && string.IsNullOrEmpty(prefs.Device) && !string.IsNullOrEmpty(prefs.LastPhone))
@@ -1589,7 +1590,7 @@ namespace DalraRio
                 // Accessory mode usually moves a phone to a different native
                 // interface. Keep its regular USB port identifiable for the
                 // later file-transfer restore right after Windows reconfigures it.
-                return DeviceSetupNative.EnumerateDevices(prefs.LastPhone);
+                return UsbDevices.Scan(prefs.LastPhone);
             }
             return phones;
         }
