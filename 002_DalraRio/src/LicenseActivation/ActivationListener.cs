@@ -16,7 +16,8 @@ namespace LicenseActivation {
         /// them padding, which Base64Url trims. Code may be 1 to 1024 URL-safe characters.
         /// </summary>
         static readonly Regex Callback = new Regex("\\AGET /dalrario/activate\\?state=([A-Za-z0-9_-]{43})&code=([A-Za-z0-9_-]{1,1024}) HTTP/1\\.[01]\\z");
-        const string Site = "https://license-portal.example";
+        // DALRARIO_LICENSE_PORTAL points the portal at another address, such as a stand-in on this machine.
+        static readonly string Site = Environment.GetEnvironmentVariable("DALRARIO_LICENSE_PORTAL") ?? "https://license-portal.example";
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly string verifier = NewToken(), state = NewToken();
         readonly int port;
