@@ -159,16 +159,22 @@ namespace Windows.Media.Ocr
         {
             using (Process process = Start(arguments))
             {
-                process.ErrorDataReceived += (sender, args) => { };
-                process.BeginErrorReadLine();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                if (process.ExitCode != 0)
-                {
-                    throw new IOException("tesseract exited with " + process.ExitCode + ".");
-                }
-                return output;
+                return Output(process);
             }
+        }
+
+        /// <summary>Standard output once the process exits, which must be with 0.</summary>
+        private static string Output(Process process)
+        {
+            process.ErrorDataReceived += (sender, args) => { };
+            process.BeginErrorReadLine();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new IOException("tesseract exited with " + process.ExitCode + ".");
+            }
+            return output;
         }
 
         /// <summary>
@@ -228,14 +234,10 @@ namespace Windows.Media.Ocr
                         if (status != AsyncStatus.Started) return;
                         process = Start("\"" + image + "\" stdout -l eng tsv");
                     }
-                    process.ErrorDataReceived += (sender, args) => { };
-                    process.BeginErrorReadLine();
-                    string output = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
+                    string output = Output(process);
                     lock (gate)
                     {
                         if (status != AsyncStatus.Started) return;
-                        if (process.ExitCode != 0) throw new IOException("tesseract exited with " + process.ExitCode + ".");
                         result = Parse(output);
                         status = AsyncStatus.Completed;
                     }
