@@ -625,6 +625,7 @@ BOOL SetupDiGetINFClassW(const WCHAR *path, uint8_t *classGuid, WCHAR *name, DWO
     free(file);
     const char *cls = inf ? InfValue(inf, "Version", "Class", 1) : NULL, *guid = inf ? InfValue(inf, "Version", "ClassGUID", 1) : NULL;
     unsigned a, b, c, d[8];
+    *needed = 0;
     int ok = cls && guid && sscanf(guid, "{%8x-%4x-%4x-%2x%2x-%2x%2x%2x%2x%2x%2x}", &a, &b, &c, &d[0], &d[1], &d[2], &d[3], &d[4], &d[5], &d[6], &d[7]) == 11;
     if (ok) {
         uint32_t first = a; uint16_t second = (uint16_t)b, third = (uint16_t)c;
