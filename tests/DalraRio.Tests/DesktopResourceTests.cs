@@ -44,6 +44,13 @@ namespace DalraRio.Tests
             Assert.Equal("Title", named["Games"].Attribute("DisplayMemberPath").Value);
             Assert.Equal(new[] { "ScaleTransform", "RotateTransform" },
                 named["DeviceArt"].Descendants().Single(element => element.Name.LocalName == "TransformGroup").Elements().Select(element => element.Name.LocalName));
+            // The window's implicit styles, which the Phone setup dialog merges too, give buttons and checkboxes light text.
+            XNamespace wpf = xaml.Root.Name.Namespace;
+            Dictionary<string, Dictionary<string, string>> styles = xaml.Root.Element(wpf + "Window.Resources").Elements(wpf + "Style")
+                .ToDictionary(style => style.Attribute("TargetType").Value,
+                    style => style.Elements().ToDictionary(setter => setter.Attribute("Property").Value, setter => setter.Attribute("Value").Value));
+            Assert.Equal("#E6EDE7", styles["Button"]["Foreground"]);
+            Assert.Equal("#E6EDE7", styles["CheckBox"]["Foreground"]);
         }
     }
 }
