@@ -57,14 +57,15 @@ def main():
     keys = {action: int(scan) for scan, action in (config.get("keymap") or {}).items()}
     if config.get("benchmark"):
         return benchmark(config["benchmark"], config.get("captureEdge"), config.get("captureMbps"))
-    if config.get("preview"):
+    display = {"width": 2400, "height": 1080, "degrees": 90, "applied": 90, "estimated": False,
+               "preview": bool(config.get("preview"))}
+    if display["preview"]:
         say("STATUS", "Input test ready")
         say("DETAIL", "Offline input test on the casting engine stand-in.")
+        say("DISPLAY", display)
     else:
         say("STATUS", "Casting over USB")
-    say("DISPLAY", {"width": 2400, "height": 1080, "degrees": 90, "applied": 90, "estimated": False,
-                    "preview": bool(config.get("preview"))})
-    if not config.get("preview"):
+        say("DISPLAY", display)
         say("QUALITY", "Phone encoder · {} px cap · {} Mbps".format(config.get("captureEdge"), config.get("captureMbps")))
         if config.get("gameProfiles"):
             say("FOCUS", "Android reports the game of profile " + profile + " in front.")
