@@ -7,7 +7,7 @@ namespace DalraRio.Tests
 {
     public class GameTitleReaderTests
     {
-        private static readonly string Exe = Programs.Output("001_DalraRio", "GameTitleReader.exe");
+        private static readonly string Exe = Programs.Output("GameTitleReader", "GameTitleReader.exe");
 
         /// <summary>A frame as the reader takes it: width and height as Int32, then Gray8 pixels.</summary>
         private static byte[] Frame(int width, int height, string text)

@@ -14,7 +14,7 @@ namespace DalraRio.Tests
         private const string FileTransfer = @"USB\VID_18D1&PID_4EE1\0A1B2C3D4E5F";
         // POSIX keeps the low eight bits of an exit code, so ERROR_NOT_FOUND (1168) arrives as 144.
         private const int NotFound = 1168 & 0xFF;
-        private static readonly string Exe = Programs.Output("003_DalraRio", "DalraRioUsbSetup.exe");
+        private static readonly string Exe = Programs.Output("DalraRioUsbSetup", "DalraRioUsbSetup.exe");
 
         private readonly string devices = Path.GetTempFileName();
 
