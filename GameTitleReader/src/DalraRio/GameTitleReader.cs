@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Windows.Foundation;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
@@ -52,16 +53,15 @@ namespace DalraRio
                             writer.DetachBuffer(), BitmapPixelFormat.Gray8, width, height))
                         {
                             var operation = engine.RecognizeAsync(bitmap);
-                            var info = operation;
                             // Waits synchronously, polling every 10 ms for at most 220 ticks, so
                             // about 2.2 s.
-                            for (int tick = 0; tick < 220 && info.Status == Windows.Foundation.AsyncStatus.Started; tick++)
+                            for (int tick = 0; tick < 220 && operation.Status == AsyncStatus.Started; tick++)
                             {
                                 Thread.Sleep(10);
                             }
-                            if (info.Status != Windows.Foundation.AsyncStatus.Completed)
+                            if (operation.Status != AsyncStatus.Completed)
                             {
-                                info.Cancel();
+                                operation.Cancel();
                                 return 2;
                             }
 
@@ -71,9 +71,9 @@ namespace DalraRio
                                 // elements. At 720 rows, the mean word height must reach 25.92 px.
                                 if (line.Words.Count == 0
                                     || line.Words.Average(word => word.BoundingRect.Height) < height * 0.036)
-                            {
-                                continue;
-                            }
+                                {
+                                    continue;
+                                }
 
                                 if (!boxes)
                                 {
@@ -81,7 +81,7 @@ namespace DalraRio
                                 }
                                 else
                                 {
-                                    Windows.Foundation.Rect[] words = line.Words
+                                    Rect[] words = line.Words
                                         .Select(word => word.BoundingRect)
                                         .ToArray();
                                     // The box is the union of the word rectangles. Tabs in the
