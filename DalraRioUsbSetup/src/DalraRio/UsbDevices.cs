@@ -144,15 +144,15 @@ namespace DalraRio
             if (!match.Success) { return null; }
             var vid = match.Groups[1].Value;
             var pid = match.Groups[2].Value;
-            var i = match.Groups[3].Value;
+            var mi = match.Groups[3].Value;
             var pair = vid + ":" + pid;
             var ids = compatible.ToUpperInvariant();
             var svc = service.ToUpperInvariant();
 
             // System USB infrastructure and mass-storage devices are never recovery targets.
             if (svc == "USBCCGP" || svc == "USBHUB3" || svc == "USBHUB" || svc == "USBSTOR" || svc == "HIDUSB" ||
-                ids.Contains("USB\\COMPOSITE") || System.Text.RegularExpressions.Regex.IsMatch(ids, @"USB\\CLASS_(01|02|03|08|09|0A|0E|E0)") || ids.Contains("SUBCLASS_42&PROT_01")) { return null; }
-            var accessory = vid == "18D1" && ((pid == "2D00" && i == "") || (pid == "2D01" && i == "00"));
+                ids.Contains("USB\\COMPOSITE") || Regex.IsMatch(ids, @"USB\\CLASS_(01|02|03|08|09|0A|0E|E0)") || ids.Contains("SUBCLASS_42&PROT_01")) { return null; }
+            var accessory = vid == "18D1" && ((pid == "2D00" && mi == "") || (pid == "2D01" && mi == "00"));
             var adb = vid == "22D9" && pid == "2764";
             var explicitTarget = pair.Equals(explicitPair, StringComparison.OrdinalIgnoreCase);
             var wpd = className.Equals("WPD", StringComparison.OrdinalIgnoreCase) || ids.Contains("MTP") || ids.Contains("CLASS_06&SUBCLASS_01") || svc.Contains("WPD");
@@ -160,13 +160,13 @@ namespace DalraRio
             // A device qualifies three ways: an accessory-mode VID/PID, a WPD-style interface from
             // a listed or explicitly named vendor pair, or the ADB pair (or explicit pair) on
             // interface 00 or none that is unbound or on WinUSB/libusbK.
-            if (!accessory && !((explicitTarget || AndroidVendors.Contains(vid)) && wpd) && !((adb || explicitTarget) && (i == "" || i == "00") && (winusb || svc == ""))) { return null; }
+            if (!accessory && !((explicitTarget || AndroidVendors.Contains(vid)) && wpd) && !((adb || explicitTarget) && (mi == "" || mi == "00") && (winusb || svc == ""))) { return null; }
 
             // When an explicit VID:PID is given, every other non-accessory device is dropped, so a
             // scan with a pair returns at most that pair's interfaces plus accessory-mode devices.
             if (!accessory && !string.IsNullOrWhiteSpace(explicitPair) && !explicitTarget) { return null; }
-            var supportsReset = accessory || (adb && (i == "" || i == "00")) || (AndroidVendors.Contains(vid) && (ids.Contains("MTP") || ids.Contains("USB\\CLASS_06&SUBCLASS_01")));
-            return new UsbPhone { Instance = instance, Vid = vid, Pid = pid, Interface = i, Name = string.IsNullOrWhiteSpace(name) ? "Android phone" : name, Service = service, Started = started, Accessory = accessory, SupportsTestReset = supportsReset, WpdClass = className.Equals("WPD", StringComparison.OrdinalIgnoreCase) };
+            var supportsReset = accessory || (adb && (mi == "" || mi == "00")) || (AndroidVendors.Contains(vid) && (ids.Contains("MTP") || ids.Contains("USB\\CLASS_06&SUBCLASS_01")));
+            return new UsbPhone { Instance = instance, Vid = vid, Pid = pid, Interface = mi, Name = string.IsNullOrWhiteSpace(name) ? "Android phone" : name, Service = service, Started = started, Accessory = accessory, SupportsTestReset = supportsReset, WpdClass = className.Equals("WPD", StringComparison.OrdinalIgnoreCase) };
         }
 
         internal static List<UsbPhone> Scan(string pair)
@@ -201,11 +201,11 @@ namespace DalraRio
                         if (phone != null)
                         {
                             phone.StatusKnown = ready;
-                            phone.Problem = (uint)(ready ? problem : 0);
-                            var parent = Property(set, ref device, 35).Split(' ')[0];
+                            phone.Problem = ready ? problem : 0;
+                            var location = Property(set, ref device, 35).Split(' ')[0];
                             // Property 35 is the location path; dropping a trailing #USBMI(n) lets
                             // interfaces of one composite device share a Port value.
-                            phone.Port = System.Text.RegularExpressions.Regex.Replace(parent, @"#USBMI\(\d+\)$", "", RegexOptions.IgnoreCase);
+                            phone.Port = Regex.Replace(location, @"#USBMI\(\d+\)$", "", RegexOptions.IgnoreCase);
                             result.Add(phone);
                         }
                     }
@@ -241,7 +241,7 @@ namespace DalraRio
             }
             finally { SetupDiDestroyDeviceInfoList(set); }
             // Success means the instance returns repairable with an empty service, i.e. unbound;
-            // 24 polls give six seconds before ERROR_NOT_READY... 1237 is returned instead.
+            // 24 polls at 250 ms give six seconds, after which 1237 (ERROR_RETRY) is returned.
             for (var attempt = 0; attempt < 24; attempt++)
             {
                 var replacement = Scan(null).FirstOrDefault(p => p.Instance.Equals(instance, StringComparison.OrdinalIgnoreCase));
