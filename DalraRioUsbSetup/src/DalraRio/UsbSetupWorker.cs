@@ -77,15 +77,15 @@ namespace DalraRio {
 
 		static int Cycle(string instance, Process owner, bool inspectOnly)
 		{
-			UsbPhone equipped = UsbDevices.Scan(null).SingleOrDefault(phone => phone.Accessory && phone.Ready && phone.Instance.Equals(instance, StringComparison.OrdinalIgnoreCase));
-			if (equipped == null) return 2;
-			uint node; if (CM_Locate_DevNodeW(out node, equipped.Instance, 0) != 0) return 2;
+			UsbPhone phone = UsbDevices.Scan(null).SingleOrDefault(p => p.Accessory && p.Ready && p.Instance.Equals(instance, StringComparison.OrdinalIgnoreCase));
+			if (phone == null) return 2;
+			uint node; if (CM_Locate_DevNodeW(out node, phone.Instance, 0) != 0) return 2;
 			// A phone with a non-empty interface is a child of a composite device, so the port
 			// lives on its parent node.
-			if (equipped.Interface.Length > 0) { uint parent; if (CM_Get_Parent(out parent, node, 0) != 0) return 2; node = parent; }
+			if (phone.Interface.Length > 0) { uint parent; if (CM_Get_Parent(out parent, node, 0) != 0) return 2; node = parent; }
 			// The node whose port is cycled must still be the vendor 18D1 device with the scanned
 			// PID, in case the device tree shifted between steps.
-			if (!Id(node).StartsWith("USB\\VID_18D1&PID_" + equipped.Pid + "\\", StringComparison.OrdinalIgnoreCase)) return 2;
+			if (!Id(node).StartsWith("USB\\VID_18D1&PID_" + phone.Pid + "\\", StringComparison.OrdinalIgnoreCase)) return 2;
 			uint port, type, length = 4;
 			// Property 0x1D is read as a 4-byte DWORD holding the port number on the parent hub; 0
 			// or anything above 255 is rejected before it reaches the hub.
@@ -94,7 +94,7 @@ namespace DalraRio {
 			// The size counts UTF-16 characters including the final extra null, so an empty list
 			// still reports 1; fewer than 2 means the hub exposes no interface.
 			uint count; if (CM_Get_Device_Interface_List_SizeW(out count, ref HubClass, hubId, 0) != 0 || count < 2) return 2;
-			char[] names = new char[(int)count]; if (CM_Get_Device_Interface_ListW(ref HubClass, hubId, names, count, 0) != 0) return 2;
+			char[] names = new char[count]; if (CM_Get_Device_Interface_ListW(ref HubClass, hubId, names, count, 0) != 0) return 2;
 			// Exactly one hub interface must match, otherwise the port number could be sent to the
 			// wrong hub.
 			string[] paths = new string(names).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries); if (paths.Length != 1) return 2;
@@ -107,7 +107,7 @@ namespace DalraRio {
 				// IOCTL output has the device descriptor at offset 4, so bytes 12 and 14 are
 				// idVendor and idProduct; fewer than 18 bytes returned means the descriptor is
 				// incomplete and the port is not trusted.
-				if (returned < 18 || BitConverter.ToUInt16(input, 12) != 0x18D1 || BitConverter.ToUInt16(input, 14) != Convert.ToUInt16(equipped.Pid, 16)) return 2;
+				if (returned < 18 || BitConverter.ToUInt16(input, 12) != 0x18D1 || BitConverter.ToUInt16(input, 14) != Convert.ToUInt16(phone.Pid, 16)) return 2;
 				if (inspectOnly) return 0;
 				// If the requesting process has already exited, nothing is cycled and 1223 is
 				// returned.
