@@ -23,7 +23,6 @@ namespace DalraRio
     using System.Windows.Media;
     using LicenseActivation;
     using Microsoft.Win32;
-    using UsbDevice = DalraRio.UsbPhone;
 
     public class Desktop
     {
@@ -41,13 +40,13 @@ namespace DalraRio
         private bool benchmarkRunning;
         private bool benchmarkFinished;
         private BenchmarkResult benchmarkResult;
-        private UsbDevice driverPhone;
-        private UsbDevice connectionPhone;
-        private UsbDevice waitingForRegular;
+        private UsbPhone driverPhone;
+        private UsbPhone connectionPhone;
+        private UsbPhone waitingForRegular;
         private DateTime restoreDeadline;
         private string driverFailureMode;
         private string failedUsbInstance;
-        private UsbDevice noticePhone;
+        private UsbPhone noticePhone;
         private bool driverBusy;
         private bool needsDriver;
         private bool closing;
@@ -1428,7 +1427,7 @@ namespace DalraRio
             {
                 return;
             }
-            List<UsbDevice> phones;
+            List<UsbPhone> phones;
             try
             {
                 phones = ScanPhones();
@@ -1438,7 +1437,7 @@ namespace DalraRio
                 // Windows' device-tree services can legitimately be denied in
                 // nonadministrative sessions. A scan failure means "unknown",
                 // not "no phone detected".
-                PhoneStatus(new List<UsbDevice>());
+                PhoneStatus(new List<UsbPhone>());
                 DriverStatus("USB driver check unavailable", "USB drivers", false,
                     "Open USB drivers to retry the Windows device scan.");
                 Info("Windows device scan failed. " + ex.Message);
@@ -1455,7 +1454,7 @@ namespace DalraRio
                 }
                 else if (driverPhone != null && !driverPhone.Accessory)
                 {
-                    UsbDevice expected = waitingForRegular;
+                    UsbPhone expected = waitingForRegular;
                     waitingForRegular = null;
                     // The restore starts automatically only if the phone came back on the same
                     // hardware port with the same final instance-id segment. Otherwise the user
@@ -1475,7 +1474,7 @@ namespace DalraRio
             }
         }
 
-        private void PhoneStatus(List<UsbDevice> phones)
+        private void PhoneStatus(List<UsbPhone> phones)
         {
             Button action = Find<Button>("DriverAction");
             Button restore = Find<Button>("RestoreFiles");
@@ -1487,7 +1486,7 @@ namespace DalraRio
 
             // Driver actions need exactly one candidate. With none or several, nothing is selected
             // and every action stays disabled.
-            UsbDevice displayed = phones.Count == 1 ? phones[0] : null;
+            UsbPhone displayed = phones.Count == 1 ? phones[0] : null;
             if (displayed == null || !string.Equals(displayed.Instance, failedUsbInstance, StringComparison.OrdinalIgnoreCase))
             {
                 failedUsbInstance = null;
@@ -1512,7 +1511,7 @@ namespace DalraRio
                 Info(verdict + "\n" + hint);
                 return;
             }
-            UsbDevice phone = driverPhone = displayed;
+            UsbPhone phone = driverPhone = displayed;
             // File-transfer restore is offered only when Windows reports the device state and the
             // interface is not blocked by problem codes 22 or 14.
             restore.Visibility = phone.StatusKnown && phone.Problem != 22 && phone.Problem != 14 && !phone.FileTransferReady ?
@@ -1580,9 +1579,9 @@ namespace DalraRio
             Find<Button>("DriverReset").IsEnabled = child == null && phone.SupportsTestReset && phone.Ready;
         }
 
-        private List<UsbDevice> ScanPhones()
+        private List<UsbPhone> ScanPhones()
         {
-            List<UsbDevice> phones = UsbDevices.Scan(prefs.Device);
+            List<UsbPhone> phones = UsbDevices.Scan(prefs.Device);
             // When no manual id is set and nothing matches, the last regular-mode id is tried so
             // the same phone can still be found.
             if (phones.Count == 0 && string.IsNullOrEmpty(prefs.Device) && !string.IsNullOrEmpty(prefs.LastPhone))
@@ -1600,7 +1599,7 @@ namespace DalraRio
             Find<TextBlock>("DriverInfo").Text = message;
         }
 
-        private void SetNotice(UsbDevice phone, string message = null)
+        private void SetNotice(UsbPhone phone, string message = null)
         {
             noticePhone = phone;
             foreach (string name in new[] { "SessionDriverResult", "DriverResult" })
@@ -1636,7 +1635,7 @@ namespace DalraRio
             accessoryInstance = "";
             try
             {
-                List<UsbDevice> phones = ScanPhones();
+                List<UsbPhone> phones = ScanPhones();
                 // After a repair, exactly the repaired instance must be the only phone found, or
                 // the resumed session is abandoned.
                 if (expectedInstance != null && (phones.Count != 1 ||
@@ -1697,7 +1696,7 @@ namespace DalraRio
             return true;
         }
 
-        private static bool MatchingPhone(UsbDevice expected, UsbDevice current, string mode)
+        private static bool MatchingPhone(UsbPhone expected, UsbPhone current, string mode)
         {
             // The device must be in the mode named in the worker's DRIVER report, which is
             // "accessory" or anything else for regular.
@@ -1717,7 +1716,7 @@ namespace DalraRio
                 string.Equals(expected.Port, current.Port, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void CompleteWinUsbRepair(UsbDevice expected)
+        private void CompleteWinUsbRepair(UsbPhone expected)
         {
             if (expected == null || driverPhone == null || !driverPhone.CanRepair ||
                 !string.Equals(driverPhone.Instance, expected.Instance, StringComparison.OrdinalIgnoreCase) ||
@@ -1739,11 +1738,11 @@ namespace DalraRio
             {
                 return;
             }
-            UsbDevice selected = driverPhone;
+            UsbPhone selected = driverPhone;
             // Do not let a refresh that failed to see the phone overwrite the
             // known hardware state while it is still elevating.
             RefreshDriver();
-            UsbDevice current = driverPhone;
+            UsbPhone current = driverPhone;
             if (current == null || !current.Instance.Equals(selected.Instance, StringComparison.OrdinalIgnoreCase) ||
                 selected.Service != current.Service)
             {
@@ -1782,7 +1781,7 @@ namespace DalraRio
             LaunchSetup(current, args, false, configOnly);
         }
 
-        private void RestoreFileTransfer(UsbDevice phone)
+        private void RestoreFileTransfer(UsbPhone phone)
         {
             if (driverBusy || child != null || phone.Accessory)
             {
@@ -1803,9 +1802,9 @@ namespace DalraRio
             {
                 return;
             }
-            UsbDevice selected = driverPhone;
+            UsbPhone selected = driverPhone;
             RefreshDriver();
-            UsbDevice current = driverPhone;
+            UsbPhone current = driverPhone;
             // A reset requires the same interface, the same service and a running driver,
             // re-checked after the confirmation-free refresh.
             if (current == null || !current.SupportsTestReset || !current.Ready ||
@@ -1824,7 +1823,7 @@ namespace DalraRio
             LaunchSetup(current, "--reset-driver " + Base64(current.Instance) + " " + current.Service, true);
         }
 
-        private void LaunchSetup(UsbDevice phone, string args, bool reset, bool connectAfter = false)
+        private void LaunchSetup(UsbPhone phone, string args, bool reset, bool connectAfter = false)
         {
             // UseShellExecute with the runas verb starts the helper elevated through the Windows
             // consent prompt.
@@ -1905,7 +1904,7 @@ namespace DalraRio
             });
         }
 
-        private void DriverSetupFinished(UsbDevice expected, int status, bool restoring, bool reset,
+        private void DriverSetupFinished(UsbPhone expected, int status, bool restoring, bool reset,
             bool connectAfter)
         {
             // Result notices attach only when the refreshed phone is the one the helper worked on.
