@@ -87,13 +87,13 @@ namespace DalraRio
             // turns into the first entry.
             Find<ComboBox>("Rotation").SelectedIndex = Math.Max(0, Array.IndexOf(Modes,
                 prefs.OrientationMode ?? (prefs.Rotation == 1 ? "cw" : prefs.Rotation == 2 ? "none" : "auto")));
-            Slider value = Find<Slider>("Sensitivity");
-            value.ValueChanged += (sender, args) =>
+            Slider slider = Find<Slider>("Sensitivity");
+            slider.ValueChanged += (sender, args) =>
                 Find<TextBlock>("SensValue").Text = Sensitivity().ToString("0.00", CultureInfo.InvariantCulture);
             // Maps the stored factor back onto the logarithmic slider, the inverse of
             // Sensitivity(). The factor is first clamped to 0.02..10, so 0.02 lands at 0, 10 at
             // 100 and 1.0 at about 63 (ln 50 / ln 500).
-            value.Value = 100 * Math.Log(Math.Max(0.02, Math.Min(10, prefs.Sensitivity)) / 0.02) / Math.Log(500);
+            slider.Value = 100 * Math.Log(Math.Max(0.02, Math.Min(10, prefs.Sensitivity)) / 0.02) / Math.Log(500);
             Find<TextBlock>("SensValue").Text = Sensitivity().ToString("0.00", CultureInfo.InvariantCulture);
             Find<CheckBox>("Overlay").IsChecked = prefs.Overlay;
             Find<ComboBox>("CaptureEdge").ItemsSource = Edges;
@@ -354,7 +354,7 @@ namespace DalraRio
             foreach (Binding binding in Selected.Keys.Concat(extras.Where(pair => pair.Value != null)
                 .Select((pair, index) => new Binding(CustomTouch.Label(pair.Key, index), pair.Key, pair.Value.scan))))
             {
-                DockPanel grid = new DockPanel
+                DockPanel row = new DockPanel
                 {
                     Margin = new Thickness(0, 0, 0, 1),
                 };
@@ -381,8 +381,8 @@ namespace DalraRio
                     window.Focus();
                 };
                 DockPanel.SetDock(pick, Dock.Right);
-                grid.Children.Add(pick);
-                grid.Children.Add(new TextBlock
+                row.Children.Add(pick);
+                row.Children.Add(new TextBlock
                 {
                     Text = binding.Label,
                     FontSize = 13,
@@ -391,7 +391,7 @@ namespace DalraRio
                 });
                 panel.Children.Add(new Border
                 {
-                    Child = grid,
+                    Child = row,
                     BorderThickness = new Thickness(0, 0, 0, 1),
                     BorderBrush = Brush("#313638"),
                     Padding = new Thickness(1, 3, 1, 3),
@@ -399,7 +399,7 @@ namespace DalraRio
             }
         }
 
-        private void Bench(bool running)
+        private void SessionControls(bool running)
         {
             Find<Button>("ActivatePro").IsEnabled = !running;
             Find<Button>("RestoreFiles").IsEnabled = !running && !driverBusy;
@@ -633,7 +633,7 @@ namespace DalraRio
             stopping = false;
             error = false;
             lastError = "";
-            Bench(true);
+            SessionControls(true);
             Status(preview ? "Opening input test" : "Looking for phone", "#A18836");
             Detail(preview ? "Offline input test. To send touches to your phone, end the test and choose Connect phone."
                 : "Approve DalraRio Cast on your phone. Click the cast to touch, or press the backtick key to lock the mouse.");
@@ -692,7 +692,7 @@ namespace DalraRio
                 // process be dropped by WhenActive.
                 child = null;
                 proc.Dispose();
-                Bench(false);
+                SessionControls(false);
                 Status("Could not start", "#9C553D");
                 Detail(ex.Message);
                 BenchDone(ex.Message);
@@ -838,8 +838,8 @@ namespace DalraRio
         private void Ended(Process process, int status)
         {
             Find<TextBlock>("GameFocusStatus").Visibility = Visibility.Collapsed;
-            // Read before child is cleared, because Bench(false) and other calls below no longer
-            // see a session.
+            // Read before child is cleared, because SessionControls(false) and other calls below no
+            // longer see a session.
             bool benchmarking = benchmarkRunning;
             child = null;
             process.Dispose();
@@ -850,7 +850,7 @@ namespace DalraRio
             {
                 Find<ComboBox>("Games").SelectedItem = detected;
             }
-            Bench(false);
+            SessionControls(false);
             DisplayIdle();
             // Worker-reported errors keep their own message. A nonzero exit during a user stop is
             // not a failure.
@@ -1519,7 +1519,7 @@ namespace DalraRio
             restore.IsEnabled = child == null && !driverBusy;
             string mode = phone.Accessory ? "Accessory mode" : "Regular USB mode";
             string driver = string.IsNullOrEmpty(phone.Service) ? "No driver assigned" : phone.Service;
-            string verdict2 = phone.DriverVerdict;
+            string driverVerdict = phone.DriverVerdict;
             string next = phone.SetupAction;
             // A worker-reported failure on this exact interface overrides Windows' Ready state.
             bool busy = failedUsbInstance != null;
@@ -1534,7 +1534,7 @@ namespace DalraRio
                 // Outcomes cannot be observed mid-driver, but a persistent
                 // failure after queued I/O cancellation requires the same
                 // diagnosis as a connection that failed to negotiate.
-                verdict2 = "Casting driver installed · phone could not be opened";
+                driverVerdict = "Casting driver installed · phone could not be opened";
                 status = driver + " is running. Close any other USB casting app, reconnect, and try Connect phone.";
             }
             else if (!phone.StatusKnown)
@@ -1570,8 +1570,8 @@ namespace DalraRio
                 status += " (Windows code " + phone.Problem + ")";
             }
             string detail = phone.Name + " · " + mode + " · " + status;
-            DriverStatus(verdict2, works ? null : child == null && next != null ? next : "USB drivers", works, detail);
-            Info(verdict2 + "\n" + detail + "\nUSB ID " + phone.Pair + " · " + driver);
+            DriverStatus(driverVerdict, works ? null : child == null && next != null ? next : "USB drivers", works, detail);
+            Info(driverVerdict + "\n" + detail + "\nUSB ID " + phone.Pair + " · " + driver);
             // A ready phone turns the action into Connect phone, which RepairPhone handles by
             // starting a session.
             action.Content = !phone.Ready ? next ?? "Install casting driver" : "Connect phone";
@@ -1862,7 +1862,7 @@ namespace DalraRio
             {
                 driverBusy = false;
                 Find<Button>("DriverRefresh").IsEnabled = true;
-                Bench(false);
+                SessionControls(false);
                 RefreshDriver();
                 // 1223 is the Win32 "operation canceled by the user" code returned when the
                 // consent prompt is declined.
@@ -1895,7 +1895,7 @@ namespace DalraRio
                             }
                             driverBusy = false;
                             Find<Button>("DriverRefresh").IsEnabled = true;
-                            Bench(false);
+                            SessionControls(false);
                             RefreshDriver();
                             DriverSetupFinished(phone, status, restoring, reset, connectAfter);
                         });
